@@ -25,7 +25,7 @@ namespace SelnoBex.Services
                 }
             });
             thread.IsBackground = true;
-            thread.SetApartmentState(ApartmentState.STA);
+            thread.TrySetApartmentState(ApartmentState.STA);
             thread.Start();
             return source.Task;
         }

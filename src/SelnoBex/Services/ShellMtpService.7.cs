@@ -6,7 +6,7 @@ namespace SelnoBex.Services
     {
         private static dynamic CreateShell()
         {
-            var type = Type.GetTypeFromProgID("Shell.Application");
+            var type = Type.GetTypeFromProgID("Shell.Application") ?? Type.GetType("Shell.Application");
             if (type is null) throw new InvalidOperationException("Windows Shell.Application não disponível.");
             return Activator.CreateInstance(type) ?? throw new InvalidOperationException("Falha ao iniciar Windows Shell.");
         }
