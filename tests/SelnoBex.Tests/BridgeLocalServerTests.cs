@@ -17,6 +17,7 @@ public sealed class BridgeLocalServerTests : IDisposable
 
     public void Dispose()
     {
+        _http.Dispose();
         _server.Dispose();
         _tree.Dispose();
     }
