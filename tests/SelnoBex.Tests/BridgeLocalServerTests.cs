@@ -68,4 +68,18 @@ public sealed class BridgeLocalServerTests : IDisposable
         Assert.Equal("ID de missao invalido. (Parameter 'missionId')", (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error").GetString());
         Assert.Equal(before, File.ReadAllText(_tree.MainFile(ControllerTree.MissionA)));
     }
+
+    [Fact]
+    public async Task A_page_from_another_site_is_refused_and_changes_nothing()
+    {
+        string before = File.ReadAllText(_tree.MainFile(ControllerTree.MissionA));
+        var post = new HttpRequestMessage(HttpMethod.Post, "missions/" + ControllerTree.MissionA) { Content = new ByteArrayContent("x"u8.ToArray()) };
+        post.Headers.Add("Origin", "https://example.com");
+        var read = new HttpRequestMessage(HttpMethod.Get, "missions");
+        read.Headers.Add("Origin", "https://example.com");
+
+        Assert.Equal(HttpStatusCode.Forbidden, (await _http.SendAsync(post)).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await _http.SendAsync(read)).StatusCode);
+        Assert.Equal(before, File.ReadAllText(_tree.MainFile(ControllerTree.MissionA)));
+    }
 }

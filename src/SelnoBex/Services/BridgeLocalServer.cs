@@ -63,7 +63,13 @@ public sealed class BridgeLocalServer : IDisposable
         object? body = null;
         try
         {
-            if (request.HttpMethod == "OPTIONS")
+            string? origin = request.Headers["Origin"];
+            if (origin is not null && !(Uri.TryCreate(origin, UriKind.Absolute, out Uri? originUri) && originUri.IsLoopback))
+            {
+                response.StatusCode = 403;
+                body = new { error = "Origem não permitida: " + origin };
+            }
+            else if (request.HttpMethod == "OPTIONS")
             {
                 response.AddHeader("Access-Control-Allow-Headers", "Content-Type");
                 response.StatusCode = 204;

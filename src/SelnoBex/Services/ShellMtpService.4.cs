@@ -66,7 +66,7 @@ public sealed partial class ShellMtpService
             await Task.Delay(900);
             try
             {
-                string copiedPath = await CopyToComputerAsync(missionId + "\\" + missionId, verifyRoot);
+                string copiedPath = await CopyToComputerAsync(missionId + "\\" + missionId, Path.Combine(verifyRoot, attempt.ToString()));
                 string copiedHash = CalculateSha256(copiedPath);
                 if (copiedHash.Equals(expectedHash, StringComparison.OrdinalIgnoreCase))
                     return copiedHash;
