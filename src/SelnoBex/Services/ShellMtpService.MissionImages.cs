@@ -18,7 +18,7 @@ public sealed partial class ShellMtpService
         for (int index = 0; index < count; index++)
         {
             dynamic item = items.Item(index);
-            if (item != null && !SafeBool(new Func<object>(() => item.IsFolder)))
+            if (item != null && !SafeBool(() => item.IsFolder))
             {
                 total++;
             }
@@ -34,7 +34,7 @@ public sealed partial class ShellMtpService
         for (int index = 0; index < count; index++)
         {
             dynamic item = items.Item(index);
-            if (item == null || SafeBool(new Func<object>(() => item.IsFolder)))
+            if (item == null || SafeBool(() => item.IsFolder))
             {
                 continue;
             }

@@ -47,8 +47,7 @@ public sealed partial class ShellMtpService
                 return null;
             }
 
-            dynamic childFolder = GetFolder(child);
-            current = childFolder;
+            current = GetFolder(child);
         }
 
         return null;

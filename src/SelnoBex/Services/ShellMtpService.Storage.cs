@@ -6,12 +6,11 @@ public sealed partial class ShellMtpService
 {
     static object FindStorageContainingAndroid(dynamic deviceFolder)
     {
-        dynamic a33 = FindFolder(deviceFolder, "Android");
-        if (a33 != null)
+        if (FindFolder(deviceFolder, "Android") != null)
             return deviceFolder;
 
         dynamic items = deviceFolder.Items();
-        for (int i = 0; i < (int)Convert.ToInt32(items.Count); i++)
+        for (int i = 0; i < Convert.ToInt32(items.Count); i++)
         {
             dynamic child = items.Item(i);
             if (child == null || !SafeBool(() => child.IsFolder))
@@ -19,8 +18,7 @@ public sealed partial class ShellMtpService
             try
             {
                 dynamic childFolder = GetFolder(child);
-                dynamic storage = FindFolder(childFolder, "Android");
-                if (storage != null)
+                if (FindFolder(childFolder, "Android") != null)
                     return childFolder;
             }
             catch { }

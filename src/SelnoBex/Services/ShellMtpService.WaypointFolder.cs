@@ -3,7 +3,7 @@ using System;
 namespace SelnoBex.Services
 {
     /// <summary>
-    /// Shell.Application-based MTP file access for DJI N5.
+    /// Shell.Application-based MTP file access for the DJI RC 2.
     /// </summary>
     public sealed partial class ShellMtpService
     {
@@ -18,8 +18,7 @@ namespace SelnoBex.Services
             if (djiDir == null) return null;
             dynamic? filesDir = FindFolder(djiDir, "files");
             if (filesDir == null) return null;
-            dynamic? waypointDir = FindFolder(filesDir, "waypoint");
-            return waypointDir;
+            return FindFolder(filesDir, "waypoint");
         }
 
         static object? FindFolder(dynamic parentFolder, string folderName)
@@ -28,7 +27,7 @@ namespace SelnoBex.Services
             int count = Convert.ToInt32(items.Count);
             for (int i = 0; i < count; i++)
             {
-                dynamic item = items.Item(i) as dynamic;
+                dynamic item = items.Item(i);
                 if (item == null) continue;
                 if (SafeBool(() => item.IsFolder) && SafeString(() => item.Name).Equals(folderName, StringComparison.OrdinalIgnoreCase))
                 {
